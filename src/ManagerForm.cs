@@ -288,9 +288,9 @@ namespace DesktopNest
             _boxList.DoubleClick += (sender, e) => ShowSelectedBox();
             _boxList.KeyDown += BoxListKeyDown;
             card.Controls.Add(_boxList);
-            // Moves the title ahead of the filled card in the z-order, so docking gives the title
-            // its top strip before the card fills the rest.
-            listTitle.BringToFront();
+            // Docking starts from the back of the z-order, so the filled card goes to the front:
+            // the title takes its top strip before the card fills the rest.
+            card.BringToFront();
 
             ContextMenuStrip listMenu = new ContextMenuStrip();
             listMenu.Font = Font;
@@ -305,7 +305,6 @@ namespace DesktopNest
             footer.Height = 62;
             footer.BackColor = Color.FromArgb(229, 233, 246);
             Controls.Add(footer);
-            footer.BringToFront();
 
             _statusLabel = new Label();
             _statusLabel.Text = "准备就绪。双击列表中的收纳盒可以重新显示它。";
