@@ -36,9 +36,7 @@ namespace DesktopNest.Tests
         {
             ManagerForm form = Start();
             NestWindow first = Box(form, "待处理");
-            AnswerDialog(DialogResult.OK, "第二个");
-            ClickButton(form, "＋ 新建收纳盒");
-            NestWindow second = Box(form, "第二个");
+            NestWindow second = NewBox(form, "第二个");
             first.AddReference(DesktopFile("a.txt"));
 
             Drop(second, first.State.Items[0].Path);
@@ -85,10 +83,8 @@ namespace DesktopNest.Tests
         public void DragEndingNearAnotherBoxSnapsToIt()
         {
             ManagerForm form = Start();
-            AnswerDialog(DialogResult.OK, "第二个");
-            ClickButton(form, "＋ 新建收纳盒");
             NestWindow first = Box(form, "待处理");
-            NestWindow second = Box(form, "第二个");
+            NestWindow second = NewBox(form, "第二个");
             first.Location = new Point(100, 100);
             second.Location = new Point(700, 300);
             Pump();
@@ -105,10 +101,8 @@ namespace DesktopNest.Tests
         public void CollapsingTheTopBoxOfAColumnMovesTheOneBelow()
         {
             ManagerForm form = Start();
-            AnswerDialog(DialogResult.OK, "第二个");
-            ClickButton(form, "＋ 新建收纳盒");
             NestWindow top = Box(form, "待处理");
-            NestWindow below = Box(form, "第二个");
+            NestWindow below = NewBox(form, "第二个");
             top.Bounds = new Rectangle(100, 100, 320, 250);
             below.Bounds = new Rectangle(100, 350, 320, 250);
             Pump();
@@ -154,9 +148,7 @@ namespace DesktopNest.Tests
             holder.AddReference(DesktopFile("季度报告.docx"));
             Raise(Find<Label>(holder, label => label.Text == "▾"), "Click", EventArgs.Empty);
             holder.HideBox();
-            AnswerDialog(DialogResult.OK, "第二个");
-            ClickButton(form, "＋ 新建收纳盒");
-            NestWindow searcher = Box(form, "第二个");
+            NestWindow searcher = NewBox(form, "第二个");
             ListBox hits = Field<ListBox>(searcher, "_searchResults");
 
             Search(searcher, "报告");

@@ -163,9 +163,7 @@ namespace DesktopNest.Tests
         {
             ManagerForm form = Start();
             Box(form, "待处理").AddReference(DesktopFile("a.txt"));
-            AnswerDialog(DialogResult.OK, "第二个");
-            ClickButton(form, "＋ 新建收纳盒");
-            Box(form, "第二个").AddReference(DesktopFile("b.txt"));
+            NewBox(form, "第二个").AddReference(DesktopFile("b.txt"));
             DesktopFile("a.txt");
 
             Select(form, "待处理", "第二个");

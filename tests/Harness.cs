@@ -91,6 +91,16 @@ namespace DesktopNest.Tests
             return Windows(form).Values.Single(window => window.State.Title == title);
         }
 
+        /// <summary>
+        /// Creates a box through the console's button and its name prompt.
+        /// </summary>
+        protected static NestWindow NewBox(ManagerForm form, string title)
+        {
+            AnswerDialog(DialogResult.OK, title);
+            ClickButton(form, "＋ 新建收纳盒");
+            return Box(form, title);
+        }
+
         protected static string DesktopFile(string name)
         {
             string path = Path.Combine(Desktop, name);
