@@ -12,6 +12,7 @@ fi
 dotnet build tests -c Release
 RUNNER="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export HOME="$(mktemp -d)"
+trap 'rm -rf "$HOME"' EXIT
 source stubs/host.sh
 # A window manager, as on a desktop, so that a window can be minimized.
 xvfb-run -a -s "-screen 0 1920x1080x24" bash -c 'openbox >/dev/null 2>&1 & sleep 1; mono "$0" "$@"' \

@@ -253,7 +253,7 @@ namespace DesktopNest.Tests
         [Fact]
         public void BackgroundStartWithNewBoxShowsOnlyTheBoxes()
         {
-            string home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string home = Path.Combine(Path.GetDirectoryName(Desktop), "background-start");
             Directory.CreateDirectory(Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"));
             string script = "mono \"$0\" --background --new-box & " +
                 "for i in $(seq 100); do grep -qs 新收纳盒 \"$HOME/.config/DesktopNest/state.xml\" && break; sleep 0.1; done; sleep 1; " +
