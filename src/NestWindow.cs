@@ -178,7 +178,7 @@ namespace DesktopNest
         /// </summary>
         public bool AddReference(string path)
         {
-            if ((!File.Exists(path) && !Directory.Exists(path)) || FindReference(path) != null)
+            if (!IsOnDisk(path) || FindReference(path) != null)
             {
                 return false;
             }
@@ -211,7 +211,7 @@ namespace DesktopNest
             {
                 return false;
             }
-            bool exists = File.Exists(reference.Path) || Directory.Exists(reference.Path);
+            bool exists = IsOnDisk(reference.Path);
             if (exists)
             {
                 try
@@ -248,7 +248,7 @@ namespace DesktopNest
         /// </summary>
         public int RemoveMissingReferences()
         {
-            int removed = State.Items.RemoveAll(reference => !File.Exists(reference.Path) && !Directory.Exists(reference.Path));
+            int removed = State.Items.RemoveAll(reference => !IsOnDisk(reference.Path));
             if (removed > 0)
             {
                 ItemsChanged();
@@ -303,6 +303,14 @@ namespace DesktopNest
             return button;
         }
 
+        /// <summary>
+        /// True when a file or a folder is at the path.
+        /// </summary>
+        private static bool IsOnDisk(string path)
+        {
+            return File.Exists(path) || Directory.Exists(path);
+        }
+
         private FileReference FindReference(string path)
         {
             return State.Items.FirstOrDefault(reference => string.Equals(reference.Path, path, StringComparison.OrdinalIgnoreCase));
@@ -316,7 +324,7 @@ namespace DesktopNest
         {
             string name = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             string target = Path.Combine(folder, name);
-            for (int number = 2; File.Exists(target) || Directory.Exists(target); number++)
+            for (int number = 2; IsOnDisk(target); number++)
             {
                 target = Path.Combine(folder, Path.GetFileNameWithoutExtension(name) + " (" + number + ")" + Path.GetExtension(name));
             }
@@ -423,7 +431,7 @@ namespace DesktopNest
                 string path = ((FileReference)item.Tag).Path;
                 try
                 {
-                    if (!File.Exists(path) && !Directory.Exists(path))
+                    if (!IsOnDisk(path))
                     {
                         throw new FileNotFoundException("文件已不存在。", path);
                     }
