@@ -87,7 +87,9 @@ namespace DesktopNest.Tests
             NestWindow second = NewBox(form, "第二个");
             first.Location = new Point(100, 100);
             second.Location = new Point(700, 300);
-            Pump();
+            // The snap targets are read from the screen, where the window manager moves windows in
+            // its own time.
+            Assert.True(WaitUntil(() => first.PointToScreen(Point.Empty) == new Point(100, 100)));
 
             // Ends 7 px right of the first box's right edge and 5 px below its top.
             Drag(Field<Label>(second, "_titleLabel"), 420 + 7 - 700, 100 + 5 - 300);
