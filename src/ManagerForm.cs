@@ -395,7 +395,6 @@ namespace DesktopNest
 
         private void CreateNestWindows()
         {
-            NestWindow window;
             foreach (BoxState box in _state.Boxes)
             {
                 // Any box whose Id is empty gets a 32-hex-digit Guid ("N" format, no hyphens)
@@ -405,10 +404,9 @@ namespace DesktopNest
                 {
                     box.Id = Guid.NewGuid().ToString("N");
                 }
-                window = new NestWindow(this, box);
                 // Indexer assignment means that if two boxes share an Id, only the later window
                 // stays in the dictionary.
-                _windows[box.Id] = window;
+                _windows[box.Id] = new NestWindow(this, box);
             }
         }
 
