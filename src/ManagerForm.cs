@@ -1007,7 +1007,7 @@ namespace DesktopNest
             {
                 return;
             }
-            BoxState state = _state.Boxes.FirstOrDefault(value => value.Id == id);
+            BoxState state = _state.Boxes.FirstOrDefault(box => box.Id == id);
             if (state == null)
             {
                 return;
@@ -1047,7 +1047,7 @@ namespace DesktopNest
             }
             // The boxes are collected from state before the loop, so removing them from
             // _state.Boxes inside the loop does not disturb the enumeration.
-            List<BoxState> boxes = _state.Boxes.Where(value => ids.Contains(value.Id)).ToList();
+            List<BoxState> boxes = _state.Boxes.Where(box => ids.Contains(box.Id)).ToList();
             if (boxes.Count == 0)
             {
                 return;
@@ -1175,7 +1175,7 @@ namespace DesktopNest
         private void ManagerShown(object sender, EventArgs e)
         {
             RegisterHotKey(Handle, HOTKEY_ID, MOD_CONTROL | MOD_ALT, (uint)Keys.D);
-            bool anyVisible = _windows.Values.Any(value => value.State.Visible);
+            bool anyVisible = _windows.Values.Any(window => window.State.Visible);
             foreach (NestWindow window in _windows.Values)
             {
                 if (window.State.Visible || !anyVisible)
