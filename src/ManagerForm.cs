@@ -1343,7 +1343,7 @@ namespace DesktopNest
                 if (enabled)
                 {
                     string executable = Path.GetFullPath(Application.ExecutablePath).Replace('/', Path.DirectorySeparatorChar);
-                        key.SetValue("DesktopNest", "\"" + executable + "\" --background");
+                    key.SetValue("DesktopNest", "\"" + executable + "\" --background");
                 }
                 else
                 {
@@ -1351,6 +1351,7 @@ namespace DesktopNest
                 }
             }
         }
+
         /// <summary>
         /// Registers, under the per-user Classes key, a .desktopnest extension mapped to the
         /// DesktopNest.Box class. The extension gets a ShellNew Command that launches this
