@@ -136,7 +136,7 @@ namespace DesktopNest
 
             _grip = new Panel();
             _grip.Size = new Size(14, 14);
-            _grip.Location = new Point(ClientSize.Width - 14, ClientSize.Height - 14);
+            _grip.Location = new Point(ClientSize.Width - _grip.Width, ClientSize.Height - _grip.Height);
             _grip.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             _grip.BackColor = ControlPaint.Light(accent, 0.6f);
             _grip.Cursor = Cursors.SizeNWSE;
