@@ -40,10 +40,12 @@ namespace DesktopNest
         /// </summary>
         private readonly List<GlobalSearchEntry> _searchHits;
         /// <summary>
-        /// Where the mouse was pressed on the title or the grip, in that control's coordinates,
-        /// and the window's bounds at that moment.
+        /// Where the mouse was pressed on the title or the grip, in that control's coordinates.
         /// </summary>
         private Point _pressPoint;
+        /// <summary>
+        /// The window's bounds when the grip was pressed, which the column reflows from.
+        /// </summary>
         private Rectangle _pressBounds;
         private bool _moving;
         private bool _resizing;
@@ -513,7 +515,6 @@ namespace DesktopNest
             {
                 _moving = true;
                 _pressPoint = e.Location;
-                _pressBounds = Bounds;
             }
         }
 
